@@ -25,6 +25,19 @@ namespace QuateLor.WardenGameMode.Example
         {
             Time.time = Time.unscaledTime = 0f;
             Player.m_localPlayer = null;
+            LoadPlugins();
+            new ZNet(clientUid == 0L ? ServerUid : clientUid, worldUid, clientUid == 0L ? null : new ZNetPeer(ServerUid));
+            new ZRoutedRpc();
+            new WorldGenerator();
+            new ZDOMan();
+            new ZNetScene(new GameObject("guard_stone", typeof(ZNetView), typeof(PrivateArea), typeof(WearNTear), typeof(Piece)));
+            new GameObject("_GameMain", typeof(Minimap));
+            new Chat();
+            new ZoneSystem(new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f)).Start();
+        }
+
+        public void LoadPlugins()
+        {
             foreach (Assembly assembly in new[] { typeof(WardenGameModePlugin).Assembly, typeof(SocializePlugin).Assembly })
             {
                 foreach (Type type in assembly.GetTypes())
@@ -35,15 +48,6 @@ namespace QuateLor.WardenGameMode.Example
                     }
                 }
             }
-
-            new ZNet(clientUid == 0L ? ServerUid : clientUid, worldUid, clientUid == 0L ? null : new ZNetPeer(ServerUid));
-            new ZRoutedRpc();
-            new WorldGenerator();
-            new ZDOMan();
-            new ZNetScene(new GameObject("guard_stone", typeof(ZNetView), typeof(PrivateArea), typeof(WearNTear), typeof(Piece)));
-            new GameObject("_GameMain", typeof(Minimap));
-            new Chat();
-            new ZoneSystem(new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f)).Start();
         }
 
         /// <summary>
@@ -89,6 +93,7 @@ namespace QuateLor.WardenGameMode.Example
         public void Quit()
         {
             plugins.ForEach(UnityEngine.Object.Destroy);
+            plugins.Clear();
         }
     }
 }

@@ -269,6 +269,12 @@ namespace UnityEngine
             parent?.children.Remove(this);
             parent?.children.Insert(0, this);
         }
+
+        private protected override void OnDestroyed()
+        {
+            SetParent(null, false);
+            base.OnDestroyed();
+        }
     }
 
     /// <summary>
