@@ -42,7 +42,6 @@ public class Player : Humanoid
     private string playerName = "";
     private bool pvp;
     private Quaternion lookYaw = Quaternion.identity;
-    private float lookPitch;
 
     private void Awake()
     {
@@ -81,23 +80,16 @@ public class Player : Humanoid
     }
 
     /// <summary>
-    /// Pitch in degrees, positive looking down.
+    /// The stand-in keeps the look's yaw only; nothing here reads a pitch.
     /// </summary>
-    public float LookPitch => lookPitch;
-
     public void SetMouseLookForward(bool includePitch)
     {
         lookYaw = Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
-        if (includePitch)
-        {
-            lookPitch = 0f;
-        }
     }
 
     public void SetMouseLook(Vector2 mouseLook)
     {
         lookYaw = lookYaw * Quaternion.Euler(0f, mouseLook.x, 0f);
-        lookPitch -= mouseLook.y;
     }
 
     public void FaceLookDirection()

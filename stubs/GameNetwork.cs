@@ -231,8 +231,6 @@ public sealed class ZDO
 
     public long GetLong(int hash, long defaultValue) => Get(hash, defaultValue);
 
-    public float GetFloat(int hash, float defaultValue) => Get(hash, defaultValue);
-
     public string GetString(int hash, string defaultValue) => Get(hash, defaultValue);
 
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
