@@ -25,7 +25,7 @@ namespace QuateLor.WardenGameMode.Example
             for (int index = 0; index < mapRoot.childCount; index++)
             {
                 GameObject child = mapRoot.GetChild(index).gameObject;
-                if (child.GetComponent<TMPro.TextMeshProUGUI>() is { text: "Safe Zone" })
+                if (child.name == "WardenSafeZoneLabel")
                 {
                     Console.WriteLine($"Label under the small map: '{child.GetComponent<TMPro.TextMeshProUGUI>().text}', " +
                         (child.activeSelf ? "shown" : "hidden"));
