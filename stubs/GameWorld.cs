@@ -67,8 +67,8 @@ public sealed class WorldGenerator
     }
 
     /// <summary>
-    /// Gentle land 0 to 6 m above the water (it dips under in small lakes), the mountains 40 m
-    /// higher, and the sea bed 20 m under the water past the world's edge.
+    /// Gentle land 0 to 6 m above the water (its hollows reach down to the water's level), the
+    /// mountains 40 m higher, and the sea bed 20 m under the water past the world's edge.
     /// </summary>
     public float GetHeight(float wx, float wy)
     {
