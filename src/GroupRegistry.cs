@@ -66,9 +66,9 @@ namespace QuateLor.WardenGameMode
             }
 
             // The server sends the request to everybody, clients send it to their server peer.
-            // When no server peer is known yet, it retries on a later frame.
+            // A client that knows no server peer yet retries on a later frame.
             long host = ZNet.instance.IsServer() ? ZRoutedRpc.Everybody : ZNet.instance.GetServerPeer()?.m_uid ?? 0;
-            if (host == 0)
+            if (host == 0 && !ZNet.instance.IsServer())
             {
                 return;
             }

@@ -87,6 +87,24 @@ namespace QuateLor.WardenGameMode.Tests
             Assert.Equal(2, CountSent(Host.ServerUid, "QuateLor_WardenGameMode_RequestGroups"));
         }
 
+        [Fact]
+        public void OnAServerTheGroupsAreAskedForAndMembersShareBuildingsAndCannotHurtEachOther()
+        {
+            Socialize.SocializePlugin.Groups[100L] = 1;
+            Socialize.SocializePlugin.Groups[300L] = 1;
+            Socialize.SocializePlugin.Groups[200L] = 2;
+            StartServer(45L);
+            Vector3 zone = RequestZones()[0].Position;
+            Player owner = LocalPlayer(100L, zone), friend = LocalPlayer(300L, zone);
+            Component chest = Build(typeof(Container), zone, 100L);
+            Host.RunFrames(30);
+            Socialize.SocializePlugin.Groups.Clear();
+
+            Assert.Equal((true, false), Use(chest, friend));
+            owner.RPC_Damage(0L, new HitData(10f, friend));
+            Assert.Equal(100f, owner.m_health);
+        }
+
         /// <summary>
         /// Players 110 and 120 in group 1, player 130 in group 2.
         /// </summary>
