@@ -90,6 +90,22 @@ namespace QuateLor.WardenGameMode.Example
             return player;
         }
 
+        /// <summary>
+        /// The Safe Zone label under the small map, found by its object's name; null when there is none.
+        /// </summary>
+        public static TMPro.TextMeshProUGUI SafeZoneLabel()
+        {
+            Transform root = Minimap.instance.m_smallRoot.transform;
+            for (int index = 0; index < root.childCount; index++)
+            {
+                if (root.GetChild(index).gameObject.name == "WardenSafeZoneLabel")
+                {
+                    return root.GetChild(index).GetComponent<TMPro.TextMeshProUGUI>();
+                }
+            }
+            return null;
+        }
+
         public void Quit()
         {
             plugins.ForEach(UnityEngine.Object.Destroy);

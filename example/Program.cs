@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using UnityEngine;
 
 namespace QuateLor.WardenGameMode.Example
 {
@@ -21,15 +20,10 @@ namespace QuateLor.WardenGameMode.Example
             Console.WriteLine($"World {worldUid}: {player.GetPlayerName()} stands at {player.transform.position}, " +
                 $"facing {player.transform.rotation.eulerAngles.y:0} degrees.");
             Console.WriteLine($"PvP: {(player.IsPVPEnabled() ? "on" : "off")}");
-            Transform mapRoot = Minimap.instance.m_smallRoot.transform;
-            for (int index = 0; index < mapRoot.childCount; index++)
+            TMPro.TextMeshProUGUI label = Host.SafeZoneLabel();
+            if (label != null)
             {
-                GameObject child = mapRoot.GetChild(index).gameObject;
-                if (child.name == "WardenSafeZoneLabel")
-                {
-                    Console.WriteLine($"Label under the small map: '{child.GetComponent<TMPro.TextMeshProUGUI>().text}', " +
-                        (child.activeSelf ? "shown" : "hidden"));
-                }
+                Console.WriteLine($"Label under the small map: '{label.text}', {(label.gameObject.activeSelf ? "shown" : "hidden")}");
             }
             foreach (Minimap.PinData pin in Minimap.instance.m_pins)
             {

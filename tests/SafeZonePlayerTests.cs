@@ -23,7 +23,7 @@ namespace QuateLor.WardenGameMode.Tests
                 Host.RunFrames(3);
                 player.SetPVP(true);
                 Assert.False(player.IsPVPEnabled());
-                TextMeshProUGUI label = Label();
+                TextMeshProUGUI label = Host.SafeZoneLabel();
                 Assert.True(label.gameObject.activeSelf);
                 Assert.Equal(("Safe Zone", FontStyles.Bold), (label.text, label.fontStyle));
 
@@ -38,19 +38,6 @@ namespace QuateLor.WardenGameMode.Tests
             }
             Assert.Equal(2, log.ToString().Split("entered a PvP safe zone").Length);
             Assert.Equal(2, log.ToString().Split("left a PvP safe zone").Length);
-        }
-
-        private static TextMeshProUGUI Label()
-        {
-            Transform root = Minimap.instance.m_smallRoot.transform;
-            for (int index = 0; index < root.childCount; index++)
-            {
-                if (root.GetChild(index).gameObject.name == "WardenSafeZoneLabel")
-                {
-                    return root.GetChild(index).GetComponent<TextMeshProUGUI>();
-                }
-            }
-            return null;
         }
 
         [Fact]
