@@ -1,4 +1,5 @@
 using System;
+using QuateLor.Socialize;
 using QuateLor.WardenGameMode.Example;
 using UnityEngine;
 using Xunit;
@@ -90,15 +91,15 @@ namespace QuateLor.WardenGameMode.Tests
         [Fact]
         public void OnAServerTheGroupsAreAskedForAndMembersShareBuildingsAndCannotHurtEachOther()
         {
-            Socialize.SocializePlugin.Groups[100L] = 1;
-            Socialize.SocializePlugin.Groups[300L] = 1;
-            Socialize.SocializePlugin.Groups[200L] = 2;
+            SocializePlugin.Groups[100L] = 1;
+            SocializePlugin.Groups[300L] = 1;
+            SocializePlugin.Groups[200L] = 2;
             StartServer(45L);
             Vector3 zone = RequestZones()[0].Position;
             Player owner = LocalPlayer(100L, zone), friend = LocalPlayer(300L, zone);
             Component chest = Build(typeof(Container), zone, 100L);
             Host.RunFrames(30);
-            Socialize.SocializePlugin.Groups.Clear();
+            SocializePlugin.Groups.Clear();
 
             Assert.Equal((true, false), Use(chest, friend));
             owner.RPC_Damage(0L, new HitData(10f, friend));
