@@ -13,7 +13,7 @@ namespace QuateLor.WardenGameMode
 
         private static void Postfix(Player __instance)
         {
-            if (__instance != Player.m_localPlayer || Minimap.instance == null || ZNet.instance == null || !InitialSpawnSelector.TryGetAssignedSpawnPoint(out Vector3 point))
+            if (__instance != Player.m_localPlayer || Minimap.instance == null || ZNet.instance == null || !InitialSpawnSelector.HasActiveSelection(Game.instance.GetPlayerProfile()) || !InitialSpawnSelector.TryGetAssignedSpawnPoint(out Vector3 point))
             {
                 return;
             }

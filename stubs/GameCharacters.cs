@@ -131,6 +131,7 @@ public sealed class PlayerProfile
 
 public sealed class Game
 {
+    public static Game instance;
     private readonly PlayerProfile m_playerProfile;
     private readonly bool m_respawnAfterDeath;
 
@@ -138,7 +139,10 @@ public sealed class Game
     {
         m_playerProfile = profile;
         m_respawnAfterDeath = respawnAfterDeath;
+        instance = this;
     }
+
+    public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
     /// <summary>
     /// The bed first, then on a normal login the logout point, else the home point.

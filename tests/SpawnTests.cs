@@ -96,6 +96,12 @@ namespace QuateLor.WardenGameMode.Tests
             player.OnSpawned();
             Minimap.PinData pin = Assert.Single(Minimap.instance.m_pins);
             Assert.Equal(("START", player.transform.position, true), (pin.m_name, pin.m_pos, pin.m_save));
+
+            // Another character, in another world, that comes back to its logout point gets no pin.
+            Host.Quit();
+            StartServer(36L);
+            Host.Spawn(new PlayerProfile(802L) { LogoutPoint = new(20f, 33f, 20f), m_firstSpawn = false }, "Cy");
+            Assert.Empty(Minimap.instance.m_pins);
         }
     }
 }
