@@ -44,14 +44,13 @@ namespace QuateLor.WardenGameMode
             // preference.
             foreach (var candidate in GetCandidates(warden))
             {
-                Vector3 position;
-                if (TryGround(candidate, out position))
+                if (TryGround(candidate, out Vector3 position))
                 {
                     target = CreateTarget(warden, position);
                     return true;
                 }
             }
-            target = default(WardenSpawnTarget);
+            target = default;
             return false;
         }
 
@@ -104,12 +103,8 @@ namespace QuateLor.WardenGameMode
             position = candidate;
             // Ground data and physics are not reliable in unloaded areas.
             if (!ZNetScene.instance.IsAreaReady(candidate)) return false;
-            Heightmap.Biome biome;
-            Heightmap heightmap;
-            Vector3 normal;
-            Heightmap.BiomeArea biomeArea;
-            ZoneSystem.instance.GetGroundData(ref position, out normal, out biome,
-                out biomeArea, out heightmap);
+            ZoneSystem.instance.GetGroundData(ref position, out _, out Heightmap.Biome biome,
+                out _, out Heightmap heightmap);
             // Only Meadows ground with a heightmap counts.
             if (heightmap == null || biome != Heightmap.Biome.Meadows) return false;
             position += Vector3.up * 0.5f;
