@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
 using QuateLor.SharedLib;
@@ -209,7 +210,7 @@ namespace QuateLor.WardenGameMode
         /// <summary>
         /// Keyed by GetKey, so positions that round to the same 0.1-unit cell share one marker.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<long, Marker> Markers = new System.Collections.Generic.Dictionary<long, Marker>();
+        private static readonly Dictionary<long, Marker> Markers = new Dictionary<long, Marker>();
         private static int lastLoggedCount = -1;
         /// <summary>
         /// Markers belong to one Minimap instance. A new instance means the old UI objects are
@@ -233,7 +234,7 @@ namespace QuateLor.WardenGameMode
                 SetOwner(__instance);
             }
 
-            System.Collections.Generic.HashSet<long> active = UpdateMarkers(__instance);
+            HashSet<long> active = UpdateMarkers(__instance);
             // Positions that are no longer discovered lose their marker objects in the same frame.
             RemoveObsolete(active);
 
@@ -257,9 +258,9 @@ namespace QuateLor.WardenGameMode
             lastLoggedCount = -1;
         }
 
-        private static System.Collections.Generic.HashSet<long> UpdateMarkers(Minimap minimap)
+        private static HashSet<long> UpdateMarkers(Minimap minimap)
         {
-            System.Collections.Generic.HashSet<long> active = new System.Collections.Generic.HashSet<long>();
+            HashSet<long> active = new HashSet<long>();
             foreach (Vector3 position in SafeZoneService.GetDiscoveredPositions())
             {
                 long key = GetKey(position);
@@ -274,12 +275,12 @@ namespace QuateLor.WardenGameMode
             return active;
         }
 
-        private static void RemoveObsolete(System.Collections.Generic.HashSet<long> active)
+        private static void RemoveObsolete(HashSet<long> active)
         {
             // Keys are gathered first and removed afterwards, because a Dictionary cannot be
             // changed while it is being enumerated.
-            System.Collections.Generic.List<long> remove = new System.Collections.Generic.List<long>();
-            foreach (System.Collections.Generic.KeyValuePair<long, Marker> pair in Markers)
+            List<long> remove = new List<long>();
+            foreach (KeyValuePair<long, Marker> pair in Markers)
             {
                 if (!active.Contains(pair.Key))
                 {
