@@ -37,8 +37,8 @@ namespace QuateLor.WardenGameMode
 
         private void Awake()
         {
-            Log = InitializePlugin("QuateLor.WardenGameMode");
-            Log.LogInfo("QuateLor.WardenGameMode 1.0.0 is loaded.");
+            Log = InitializePlugin(PluginGuid);
+            Log.LogInfo($"{PluginName} {PluginVersion} is loaded.");
         }
 
         private void Update()
