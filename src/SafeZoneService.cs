@@ -330,8 +330,7 @@ namespace QuateLor.WardenGameMode
 
         internal static bool Contains(Vector3 point)
         {
-            List<SafeZonePoint> zones = ZNet.instance != null && ZNet.instance.IsServer() ? ServerZones : ClientZones;
-            foreach (SafeZonePoint zone in zones)
+            foreach (SafeZonePoint zone in GetCurrentZones())
             {
                 Vector3 delta = zone.Position - point;
                 delta.y = 0f;
@@ -346,9 +345,8 @@ namespace QuateLor.WardenGameMode
 
         internal static List<Vector3> GetBasePositions()
         {
-            List<SafeZonePoint> zones = ZNet.instance != null && ZNet.instance.IsServer() ? ServerZones : ClientZones;
             List<Vector3> bases = new();
-            foreach (SafeZonePoint zone in zones)
+            foreach (SafeZonePoint zone in GetCurrentZones())
             {
                 // Base zones are recognised by radius alone. Changing BaseRadius or RegularRadius
                 // so that they are equal would mix the two kinds.
