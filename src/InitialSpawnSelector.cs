@@ -9,7 +9,7 @@ namespace QuateLor.WardenGameMode
         /// Base zones are the only spawn candidates, so Handle does nothing until at least this
         /// many exist.
         /// </summary>
-        private const int SpawnCount = 5;
+        internal const int SpawnCount = 5;
         private const string RequestRpc = "QuateLor_Warden_RequestSpawnAssignment";
         private const string ReceiveRpc = "QuateLor_Warden_ReceiveSpawnAssignment";
         private const string LastAssignmentKey = "QuateLor_Warden_LastSpawnAssignment";

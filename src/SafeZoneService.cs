@@ -451,7 +451,7 @@ namespace QuateLor.WardenGameMode
             // First try: Meadows clearings only. If fewer than five bases fit, a second pass fills
             // the rest without the clearing test.
             GenerateBaseZones(random, start, true);
-            if (CountZones(BaseRadius) < 5)
+            if (CountZones(BaseRadius) < InitialSpawnSelector.SpawnCount)
             {
                 WardenGameModePlugin.Log.LogDebug("Fewer than five spawn Wardens fit in clearings; using regular Meadows.");
                 GenerateBaseZones(random, start, false);
@@ -462,7 +462,7 @@ namespace QuateLor.WardenGameMode
         {
             // Each pass makes at most 20000 attempts, so fewer than five bases is possible.
             // InitialSpawnSelector then gives no spawn.
-            for (int attempt = 0; attempt < 20000 && CountZones(BaseRadius) < 5; attempt++)
+            for (int attempt = 0; attempt < 20000 && CountZones(BaseRadius) < InitialSpawnSelector.SpawnCount; attempt++)
             {
                 double angle = random.NextDouble() * Math.PI * 2;
                 // Taking the square root spreads the points evenly over the ring, which runs from
