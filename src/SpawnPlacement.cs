@@ -125,7 +125,7 @@ namespace QuateLor.WardenGameMode
         {
             // 3 distances × 16 angles give 48 candidates. 4 is preferred, then 3, then 5. Angles
             // alternate sides and widen toward the back.
-            float[] distances = { 4f, 3f, 5f };
+            float[] distances = { PreferredDistance, 3f, 5f };
             float[] angles = { 0f, 15f, -15f, 30f, -30f, 45f, -45f, 60f, -60f,
                 90f, -90f, 120f, -120f, 150f, -150f, 180f };
             foreach (float distance in distances)
