@@ -66,15 +66,15 @@ namespace QuateLor.WardenGameMode
 
             // The server sends the request to everybody, clients send it to their server peer.
             // A client that knows no server peer yet retries on a later frame.
-            long host = ZNet.instance.IsServer() ? ZRoutedRpc.Everybody : ZNet.instance.GetServerPeer()?.m_uid ?? 0;
-            if (host == 0 && !ZNet.instance.IsServer())
+            long target = ZNet.instance.IsServer() ? ZRoutedRpc.Everybody : ZNet.instance.GetServerPeer()?.m_uid ?? 0;
+            if (target == 0 && !ZNet.instance.IsServer())
             {
                 return;
             }
 
             // Requests repeat every 2 seconds of unscaled time until a snapshot arrives.
             nextRequest = Time.unscaledTime + 2f;
-            ZRoutedRpc.instance.InvokeRoutedRPC(host, RequestRpc);
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, RequestRpc);
         }
 
         private static bool IsFromServer(long sender)
