@@ -388,10 +388,10 @@ namespace QuateLor.WardenGameMode
             // Positions are quantized to 0.1 units so float jitter does not create duplicate
             // markers.
             int x = Mathf.RoundToInt(position.x * 10f);
-            int y = Mathf.RoundToInt(position.z * 10f);
-            // x goes in the high 32 bits. y is cast to uint so a negative value does not
+            int z = Mathf.RoundToInt(position.z * 10f);
+            // x goes in the high 32 bits. z is cast to uint so a negative value does not
             // sign-extend and overwrite the x bits.
-            return ((long)x << 32) | (uint)y;
+            return ((long)x << 32) | (uint)z;
         }
 
         private static void DestroyMarker(Marker marker)
